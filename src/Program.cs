@@ -16,13 +16,6 @@ using Snmp.Core.Security;
 
 namespace PrtPagecount
 {
-	using System;
-	using Snmp.Core;
-	using Snmp.Core.Messaging;
-	using SysIO = System.IO;
-	using SysNet = System.Net;
-	using SysReflection = System.Reflection;
-
 	class Program
 	{
 		static string SnmpCommunityName = string.Empty;
@@ -207,7 +200,7 @@ namespace PrtPagecount
 			
 			IPAddress ip;
 			// Only numeric addresses parse; host names are rejected and yield no rows.
-			if (!SysNet.IPAddress.TryParse(prtIp, out ip) && ip == null)
+			if (!IPAddress.TryParse(prtIp, out ip) && ip == null)
 			{
 				Console.WriteLine("invalid host or wrong IP address found: " + prtIp);
 				return result;
@@ -226,7 +219,7 @@ namespace PrtPagecount
 
 				IPEndPoint endpoint = new IPEndPoint(ip, 161);
 
-				if (version != Snmp.Core.VersionCode.V3)
+				if (version != VersionCode.V3)
 				{
 					IList<Variable> reply = Messenger.Get(version, endpoint, new OctetString(community), variables, time);
 			
@@ -268,10 +261,10 @@ namespace PrtPagecount
 				if (debug)
 				{
 					Console.WriteLine("Request message bytes:");
-					Console.WriteLine(Snmp.Core.ByteTool.Convert(request.ToBytes()));
+					Console.WriteLine(ByteTool.Convert(request.ToBytes()));
 
 					Console.WriteLine("Response message bytes:");
-					Console.WriteLine(Snmp.Core.ByteTool.Convert(reply2.ToBytes()));
+					Console.WriteLine(ByteTool.Convert(reply2.ToBytes()));
 				}
 
 				if (reply2 is ReportMessage)
